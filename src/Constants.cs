@@ -15,11 +15,7 @@ namespace Brimerel.Distribution.Helper
         UserExit                    = 1602,
         InstallFailure              = 1603,
         UnknownProduct              = 1605,
-        /// <summary>
-        /// Same value as InstallFailure, so the two compare equal and ToString may return either
-        /// name.
-        /// </summary>
-        InstallSourceAbsent         = 1603,
+        InstallSourceAbsent         = 1612,
         BadConfiguration            = 1610,
         ProductUninstalled          = 1614,
         InstallAlreadyRunning       = 1618,

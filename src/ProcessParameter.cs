@@ -17,7 +17,7 @@ namespace Brimerel.Distribution.Helper
         #region Fields
 
         /// <summary>
-        /// Seconds to sleep after the process exits when the XML gives no positive WaitTime.
+        /// Seconds to sleep after the process exits when the XML gives no WaitTime of 0 or more.
         /// </summary>
         private const int DefaultWaitTime = 3;
 
@@ -177,15 +177,16 @@ namespace Brimerel.Distribution.Helper
             get
             {
                 // Built once and cached, so later changes to the properties are not reflected.
-                // Both output streams are redirected, which requires UseShellExecute to be false.
+                // The output streams are redirected only when ProcessRunner reads them, that is
+                // with LogConsoleOutput; redirection requires UseShellExecute to be false.
                 return m_ProcessStartInfo ?? (m_ProcessStartInfo = new ProcessStartInfo
                 {
                     Arguments = Arguments,
                     CreateNoWindow = true,
                     ErrorDialog = false,
                     FileName = Executable,
-                    RedirectStandardError = true,
-                    RedirectStandardOutput = true,
+                    RedirectStandardError = LogConsoleOutput,
+                    RedirectStandardOutput = LogConsoleOutput,
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     WorkingDirectory = WorkingDirectory
@@ -220,9 +221,8 @@ namespace Brimerel.Distribution.Helper
             {
                 Logger.Log(LogLevel.Info, "Setting wait time: {0}", value);
 
-                // Zero or negative values are ignored, so the wait can never be turned off through
-                // the XML; the 3-second default remains.
-                if (!m_WaitTime.HasValue && 0 < value)
+                // Negative values are ignored and leave the 3-second default; 0 turns the wait off.
+                if (!m_WaitTime.HasValue && 0 <= value)
                 {
                     m_WaitTime = value;
                 }

@@ -97,7 +97,7 @@ namespace Brimerel.Distribution.Helper
                     Logger.Log(LogLevel.Error, "Failure: {0}", ex);
                 }
 
-                // Always true, because WaitTime is never below the default 3 seconds.
+                // A WaitTime of 0 skips the sleep.
                 if (0 < parameter.WaitTime)
                 {
                     Logger.Log(LogLevel.Info, "Waiting {0} seconds for processes to finish", parameter.WaitTime);

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Brimerel.Distribution.Helper;
 using Xunit;
 
@@ -185,6 +187,22 @@ namespace Brimerel.Process.Launcher.Tests
             Assert.Equal(3, Run("exit 3", "<BundleAction>Install</BundleAction><Unknown>x</Unknown>"
                 + "<BlockingBundleActions><BundleAction>Uninstall</BundleAction></BlockingBundleActions>"));
             Assert.Contains("Unknown element", ReadLog());
+        }
+
+        [Fact]
+        public void ZeroWaitTimeSkipsTheSleep()
+        {
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(0, Run("exit 0", "<WaitTime>0</WaitTime>"));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(3));
+        }
+
+        [Fact]
+        public void LargeOutputWithoutLogConsoleOutputDoesNotHang()
+        {
+            var run = Task.Run(() => Run("head -c 300000 /dev/zero | tr '\\0' x; exit 6"));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(6, run.Result);
         }
 
         #endregion
