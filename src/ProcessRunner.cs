@@ -76,9 +76,11 @@ namespace Brimerel.Distribution.Helper
                         try
                         {
                             // ReadToEnd blocks until the child closes the stream, which normally
-                            // happens when it exits.
+                            // happens when it exits; stderr is read alongside, so that a child filling
+                            // it cannot block the read of stdout.
+                            var error = process.StandardError.ReadToEndAsync();
                             Logger.Log(LogLevel.Info, "stdout: {0} ", process.StandardOutput.EndOfStream ? string.Empty : process.StandardOutput.ReadToEnd());
-                            Logger.Log(LogLevel.Info, "stderr: {0} ", process.StandardError.EndOfStream ? string.Empty : process.StandardError.ReadToEnd());
+                            Logger.Log(LogLevel.Info, "stderr: {0} ", error.Result);
                         }
                         catch (Exception ex)
                         {

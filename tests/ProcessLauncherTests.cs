@@ -125,6 +125,11 @@ namespace Brimerel.Process.Launcher.Tests
             var log = ReadLog();
             Assert.Contains("[INFO] stdout: out-marker", log);
             Assert.Contains("[INFO] stderr: err-marker", log);
+
+            // More on stderr than its pipe holds while stdout is being read must not hang.
+            var run = Task.Run(() => Run("echo out; head -c 300000 /dev/zero | tr '\\0' x >&2; exit 6", "<LogConsoleOutput>true</LogConsoleOutput>"));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(6, run.Result);
         }
 
         [Fact]
