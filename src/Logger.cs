@@ -17,9 +17,9 @@ namespace Brimerel.Distribution.Helper
         /// Log file name is the assembly name plus the start time, e.g.
         /// Launcher_20240131235959123.log.
         /// </summary>
-        private const string TimestampFormat = "{0}_{1:yyyyMMddHHmmssfff}.log";
+        private const string LogFileNameFormat = "{0}_{1:yyyyMMddHHmmssfff}.log";
         private const string LogFormat = "[{0}] {1}";
-        private const string LoggingFormat = "[yyyy-MM-ddTHH:mm:ss.fffzzz] ";
+        private const string TimestampFormat = "[yyyy-MM-ddTHH:mm:ss.fffzzz] ";
 
         private static StreamWriter s_Writer;
 
@@ -41,11 +41,11 @@ namespace Brimerel.Distribution.Helper
                     {
                         var assemblyLocation = Assembly.GetExecutingAssembly().Location;
                         var normalPath = Path.GetFullPath(assemblyLocation);
-                        var backupPath = Path.GetFileNameWithoutExtension(normalPath);
-                        var apparatusTime = DateTimeOffset.Now;
-                        var timestamp = string.Format(CultureInfo.InvariantCulture, TimestampFormat, backupPath, apparatusTime);
+                        var assemblyName = Path.GetFileNameWithoutExtension(normalPath);
+                        var startTime = DateTimeOffset.Now;
+                        var logFileName = string.Format(CultureInfo.InvariantCulture, LogFileNameFormat, assemblyName, startTime);
                         var logsFolder = Path.GetTempPath();
-                        var logsFile = Path.Combine(logsFolder, timestamp);
+                        var logsFile = Path.Combine(logsFolder, logFileName);
 
                         // Opens in append mode, so if two runs start in the same millisecond they
                         // share one file instead of one overwriting the other.
@@ -88,7 +88,7 @@ namespace Brimerel.Distribution.Helper
             {
                 if (null == Writer || string.IsNullOrEmpty(text)) { return; }
 
-                Writer.Write(DateTimeOffset.Now.ToString(LoggingFormat));
+                Writer.Write(DateTimeOffset.Now.ToString(TimestampFormat));
                 Writer.WriteLine(text);
                 // Flushed after each line so the log is still complete if the process is killed.
                 Writer.Flush();
