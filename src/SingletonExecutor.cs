@@ -13,7 +13,7 @@ namespace Brimerel.Distribution.Helper
         /// <summary>
         /// Seconds between lock attempts; the full retry span is 20 × 15 = 300 seconds.
         /// </summary>
-        private const int MaxWaitSeconds = 15;
+        private const int RetryIntervalSeconds = 15;
         private const int MaxRetries = 20;
         /// <summary>
         /// The Global prefix makes the mutex visible across every session on the machine, not only
@@ -81,7 +81,7 @@ namespace Brimerel.Distribution.Helper
                         // so it gives up after about 300 seconds.
                         for (int i = 0; i <= MaxRetries; ++i)
                         {
-                            Logger.Log(LogLevel.Info, "({0})({1}) Trying to acquire exclusive lock", i * MaxWaitSeconds, MaxRetries * MaxWaitSeconds);
+                            Logger.Log(LogLevel.Info, "({0})({1}) Trying to acquire exclusive lock", i * RetryIntervalSeconds, MaxRetries * RetryIntervalSeconds);
                             // A zero timeout polls without waiting; the wait comes from the sleep
                             // below.
                             if (mutex.WaitOne(0, false))
@@ -95,7 +95,7 @@ namespace Brimerel.Distribution.Helper
                                 return (int) Error.InstallFailure;
                             }
 
-                            Thread.Sleep(TimeSpan.FromSeconds(MaxWaitSeconds));
+                            Thread.Sleep(TimeSpan.FromSeconds(RetryIntervalSeconds));
                         }
                     }
                     catch (AbandonedMutexException)
