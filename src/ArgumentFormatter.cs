@@ -45,8 +45,8 @@ namespace Brimerel.Distribution.Helper
             {
                 var assemblyLocation = Assembly.GetExecutingAssembly().Location;
                 var normalPath = Path.GetFullPath(assemblyLocation);
-                var fullPath = Path.GetDirectoryName(normalPath);
-                return fullPath + (fullPath.EndsWith("\\") ? string.Empty : "\\");
+                var folder = Path.GetDirectoryName(normalPath);
+                return folder + (folder.EndsWith("\\") ? string.Empty : "\\");
             }
         }
 

@@ -83,10 +83,10 @@ namespace Brimerel.Distribution.Helper
                 var builderPath = new UriBuilder(assemblyLocation).Path;
                 var unescapedDataString = Uri.UnescapeDataString(builderPath);
                 var workingDirectory = Path.GetDirectoryName(unescapedDataString);
-                var dynamicLibrary = Path.Combine(workingDirectory, assemblyName.Name);
-                var dynamicLink = string.Format(CultureInfo.InvariantCulture, LibraryFileName, dynamicLibrary);
+                var assemblyPath = Path.Combine(workingDirectory, assemblyName.Name);
+                var libraryPath = string.Format(CultureInfo.InvariantCulture, LibraryFileName, assemblyPath);
 
-                return Assembly.LoadFrom(dynamicLink);
+                return Assembly.LoadFrom(libraryPath);
             }
             catch { }
 
