@@ -1,5 +1,3 @@
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-
 namespace Brimerel.Distribution.Helper
 {
     /// <summary>

@@ -252,7 +252,7 @@ namespace Brimerel.Distribution.Helper
                 // Write-once, like Arguments: only the first non-blank value is stored.
                 if (string.IsNullOrWhiteSpace(m_WorkingDirectory) && !string.IsNullOrWhiteSpace(value))
                 {
-                   m_WorkingDirectory = string.IsNullOrWhiteSpace(value) ? string.Empty : value;
+                    m_WorkingDirectory = value;
                 }
 
                 Logger.Log(LogLevel.Info, "Working directory: {0}", m_WorkingDirectory);
