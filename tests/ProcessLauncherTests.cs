@@ -71,7 +71,7 @@ namespace Brimerel.Process.Launcher.Tests
 
         #endregion
 
-        #region Jobs
+        #region Launching
 
         [Fact]
         public void RunsTheProgramInItsWorkingDirectoryAndReturnsItsExitCode()
